@@ -77,8 +77,8 @@ namespace SimHub.Plugins
     public static class PluginExtensions
     {
         /// <summary>
-        /// Publishes a property: the delegate is kept under its name and read on each poll.
-        /// Attaching the same name again replaces the delegate.
+        /// Publishes a property: the delegate is kept under its name, and attaching the same name
+        /// again replaces it.
         /// </summary>
         public static void AttachDelegate<T>(this IPlugin plugin, string propertyName, Func<T> valueProvider)
         {
