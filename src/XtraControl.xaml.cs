@@ -80,10 +80,10 @@ namespace SimHubXtra
         }
 
         /// <summary>
-        /// Only an exact ARGB match is returned. Any colour not in the list selects the first
-        /// entry, and Colors.Red is used only when the list is empty.
+        /// Only an exact ARGB match is returned. Any colour not in the list gives null, so the
+        /// picker is left without a selection and its handler keeps the stored colour.
         /// </summary>
-        private Color FindClosestColor(List<Color> colors, Color targetColor)
+        private Color? FindClosestColor(List<Color> colors, Color targetColor)
         {
             var exactMatch = colors.FirstOrDefault(c => c.R == targetColor.R && c.G == targetColor.G && 
                                                          c.B == targetColor.B && c.A == targetColor.A);
@@ -91,7 +91,7 @@ namespace SimHubXtra
             // matches, and this test takes that as no match.
             if (exactMatch.R == 0 && exactMatch.G == 0 && exactMatch.B == 0 && exactMatch.A == 0)
             {
-                return colors.Count > 0 ? colors[0] : Colors.Red;
+                return null;
             }
             return exactMatch;
         }
