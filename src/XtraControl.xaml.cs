@@ -70,12 +70,12 @@ namespace SimHubXtra
             {
                 // Each assignment can raise the picker's SelectionChanged, whose handler writes
                 // the same colour back to the plugin.
-                this.ThemeColorPicker.SelectedItem = FindClosestColor(windowsColors, Settings.ThemeColor);
-                this.TCGainColorPicker.SelectedItem = FindClosestColor(windowsColors, Settings.TractionControlGainColor);
-                this.TCSlipColorPicker.SelectedItem = FindClosestColor(windowsColors, Settings.TractionControlSlipColor);
-                this.TCCutColorPicker.SelectedItem = FindClosestColor(windowsColors, Settings.TractionControlCutColor);
-                this.ABSColorPicker.SelectedItem = FindClosestColor(windowsColors, Settings.ABSColor);
-                this.DRSColorPicker.SelectedItem = FindClosestColor(windowsColors, Settings.DRSColor);
+                this.ThemeColorPicker.SelectedItem = FindMatchingColor(windowsColors, Settings.ThemeColor);
+                this.TCGainColorPicker.SelectedItem = FindMatchingColor(windowsColors, Settings.TractionControlGainColor);
+                this.TCSlipColorPicker.SelectedItem = FindMatchingColor(windowsColors, Settings.TractionControlSlipColor);
+                this.TCCutColorPicker.SelectedItem = FindMatchingColor(windowsColors, Settings.TractionControlCutColor);
+                this.ABSColorPicker.SelectedItem = FindMatchingColor(windowsColors, Settings.ABSColor);
+                this.DRSColorPicker.SelectedItem = FindMatchingColor(windowsColors, Settings.DRSColor);
             }
         }
 
@@ -83,7 +83,7 @@ namespace SimHubXtra
         /// Only an exact ARGB match is returned. Any colour not in the list gives null, so the
         /// picker is left without a selection and its handler keeps the stored colour.
         /// </summary>
-        private Color? FindClosestColor(List<Color> colors, Color targetColor)
+        private Color? FindMatchingColor(List<Color> colors, Color targetColor)
         {
             var exactMatch = colors.FirstOrDefault(c => c.R == targetColor.R && c.G == targetColor.G && 
                                                          c.B == targetColor.B && c.A == targetColor.A);
@@ -154,22 +154,22 @@ namespace SimHubXtra
                 if (ClubnameCheckbox != null) ClubnameCheckbox.IsChecked = Settings.ClubnameVisible;
                 if (LapNumberCheckbox != null) LapNumberCheckbox.IsChecked = Settings.LapNumberVisible;
 
-                // Color Pickers (ensure we use the same list instance or re-calc closest color)
+                // Color Pickers (ensure we use the same list instance or re-match the color)
                 if (ThemeColorPicker.ItemsSource != null)
                 {
                     // The pickers hold a List<Color>, so this cast succeeds after
-                    // InitializeColorPickers. ToList gives FindClosestColor the List type it
+                    // InitializeColorPickers. ToList gives FindMatchingColor the List type it
                     // takes.
                     var colors = ThemeColorPicker.ItemsSource as IEnumerable<Color>;
                     if (colors != null) 
                     {
                         var colorList = colors.ToList();
-                        ThemeColorPicker.SelectedItem  = FindClosestColor(colorList, Settings.ThemeColor);
-                        TCGainColorPicker.SelectedItem = FindClosestColor(colorList, Settings.TractionControlGainColor);
-                        TCSlipColorPicker.SelectedItem = FindClosestColor(colorList, Settings.TractionControlSlipColor);
-                        TCCutColorPicker.SelectedItem  = FindClosestColor(colorList, Settings.TractionControlCutColor);
-                        ABSColorPicker.SelectedItem    = FindClosestColor(colorList, Settings.ABSColor);
-                        DRSColorPicker.SelectedItem    = FindClosestColor(colorList, Settings.DRSColor);
+                        ThemeColorPicker.SelectedItem  = FindMatchingColor(colorList, Settings.ThemeColor);
+                        TCGainColorPicker.SelectedItem = FindMatchingColor(colorList, Settings.TractionControlGainColor);
+                        TCSlipColorPicker.SelectedItem = FindMatchingColor(colorList, Settings.TractionControlSlipColor);
+                        TCCutColorPicker.SelectedItem  = FindMatchingColor(colorList, Settings.TractionControlCutColor);
+                        ABSColorPicker.SelectedItem    = FindMatchingColor(colorList, Settings.ABSColor);
+                        DRSColorPicker.SelectedItem    = FindMatchingColor(colorList, Settings.DRSColor);
                     }
                 }
 
