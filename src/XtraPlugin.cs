@@ -436,11 +436,10 @@ namespace SimHubXtra
 
                             // Positionen an SimHub übergeben
                             string positionPropertyName = $"Xtra.ClassPosition.{carIdx}";
-                            int capturedCarIdx = carIdx; // Lokale Kopie für den Lambda-Ausdruck
 
                             // Reads the dictionary on every poll, so the value follows later ticks
                             // for the same car.
-                            this.AttachDelegate(positionPropertyName, () => classPositionsData[capturedCarIdx]);
+                            this.AttachDelegate(positionPropertyName, () => classPositionsData[carIdx]);
                         }
                     }
 
@@ -461,8 +460,7 @@ namespace SimHubXtra
                             string iRatingPropertyName = $"Xtra.ClassPosition.{position}.iRating";
                             // Snapshot of the rating at this tick. It changes only when a later
                             // tick or session-info update attaches the property again.
-                            float capturedRating = iRating; // Lokale Kopie für den Lambda-Ausdruck
-                            this.AttachDelegate(iRatingPropertyName, () => capturedRating);
+                            this.AttachDelegate(iRatingPropertyName, () => iRating);
                         }
                     }
                 }
