@@ -110,7 +110,7 @@ namespace SimHubXtra
             // null.
             InitializeColorPickers();
             UpdateAllColumnLists();
-            UpdateUIFromSettings(); // <-- Load UI state from settings!
+            UpdateUIFromSettings();
             // Settings has no backing field and follows _plugin, so listeners are told here.
             NotifyPropertyChanged(nameof(Settings));
         }
@@ -283,8 +283,7 @@ namespace SimHubXtra
             // then.
             if (_plugin != null && e.AddedItems.Count > 0)
             {
-                var newColor = (Color)e.AddedItems[0];
-                _plugin.TractionControlGainColor = newColor;
+                _plugin.TractionControlGainColor = (Color)e.AddedItems[0];
             }
         }
 
@@ -292,8 +291,7 @@ namespace SimHubXtra
         {
             if (_plugin != null && e.AddedItems.Count > 0)
             {
-                var newColor = (Color)e.AddedItems[0];
-                _plugin.TractionControlSlipColor = newColor;
+                _plugin.TractionControlSlipColor = (Color)e.AddedItems[0];
             }
         }
 
@@ -301,8 +299,7 @@ namespace SimHubXtra
         {
             if (_plugin != null && e.AddedItems.Count > 0)
             {
-                var newColor = (Color)e.AddedItems[0];
-                _plugin.TractionControlCutColor = newColor;
+                _plugin.TractionControlCutColor = (Color)e.AddedItems[0];
             }
         }
 
@@ -310,8 +307,7 @@ namespace SimHubXtra
         {
             if (_plugin != null && e.AddedItems.Count > 0)
             {
-                var newColor = (Color)e.AddedItems[0];
-                _plugin.ABSColor = newColor;
+                _plugin.ABSColor = (Color)e.AddedItems[0];
             }
         }
 
@@ -319,8 +315,7 @@ namespace SimHubXtra
         {
             if (_plugin != null && e.AddedItems.Count > 0)
             {
-                var newColor = (Color)e.AddedItems[0];
-                _plugin.DRSColor = newColor;
+                _plugin.DRSColor = (Color)e.AddedItems[0];
             }
         }
 

@@ -40,7 +40,7 @@ namespace SimHubXtra
         /// </summary>
         private Dictionary<int, int> carIdxByClassPosition = new Dictionary<int, int>();
 
-        // Neue Daten für Fahrer und Klassen
+        // Daten für Fahrer und Klassen
         private Dictionary<int, string> carClassData = new Dictionary<int, string>(); // CarIdx -> Klasse
         /// <summary>
         /// Lists only drivers with a non-empty class name. Rebuilt on every session-info update
